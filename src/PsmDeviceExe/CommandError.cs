@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace PsmDeviceExe
+namespace PsmDeviceDll
 {
 	/// <summary>
 	/// Maps numeric result codes to display strings. It holds no state between calls.
