@@ -1076,15 +1076,15 @@ namespace PsmDeviceDll
                 }
 
                 // appinfo_compiler.pyに引数を渡して実行する
-                const PsmDeviceExe.Utility.CommandType commandType = PsmDeviceExe.Utility.CommandType.Run;
-                // The first argument is -E followed by the script path, so CommandType.Run is
+                const PsmDeviceExe.Utility.CommandType commandType = PsmDeviceExe.Utility.CommandType.Python;
+                // The first argument is -E followed by the script path, so CommandType.Python is
                 // expected to start a Python interpreter. The paths are quoted, but the option is
                 // not, which lets several options pass as separate words.
                 string arguments = @"-E ""{0}"" -o ""{1}"" {2} ""{3}""";
 
                 Process command = PsmDeviceExe.Utility.CmdStart(commandType, 
                                         String.Format(arguments, 
-                                                        compilerDirPath,
+                                                        compilerDirPath.Replace('\\', Path.DirectorySeparatorChar),
                                                         dstFile,
                                                         option,
                                                         srcFile),
