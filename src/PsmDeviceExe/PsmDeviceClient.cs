@@ -257,6 +257,9 @@ namespace PsmDeviceExe
 		{
 			// find server
 			string processName = Process.GetCurrentProcess().ProcessName.Replace(".vshost", "");
+			// Mono names every other managed process after the runtime's executable, not the assembly.
+			if (System.Type.GetType("Mono.Runtime") != null)
+				processName = Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.FileName);
 			Process[] processes = Process.GetProcessesByName(processName);
 			foreach(Process process in processes)
 			{
