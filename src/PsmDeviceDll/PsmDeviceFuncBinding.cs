@@ -289,14 +289,15 @@ namespace PsmDeviceDll
         }
 
         /// <summary>
-        /// Appends text to the log file; Guid.Empty stands for the tool itself rather than a device.
+        /// Appends text to the log file. Every caller passes Guid.Empty: the text is the tool's own.
         /// </summary>
         public static void WriteLogFile(Guid guid, string text)
         {
             string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LOG_FILE_NAME);
+            // Clients that run at once, such as the children of -run_app, append to the same file.
             using (FileStream fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(guid == Guid.Empty ? text : "[" + guid + "]" + text);
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
                 fs.Write(bytes, 0, bytes.Length);
             }
         }

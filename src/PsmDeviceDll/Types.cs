@@ -2,6 +2,7 @@ namespace PsmDeviceDll
 {
     /// <summary>
     /// Command codes that a client sends first on a connection; the service dispatches on them.
+    /// 0 is no command: a connection that closes before its request reads as 0.
     /// </summary>
     public enum Type
     {
