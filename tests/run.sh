@@ -6,7 +6,8 @@ dotnet build src/PsmDevice.csproj -nologo -v q || exit 1
 dotnet build tests/Tests.csproj -nologo -v q || exit 1
 export MONO_IOMAP=all
 out=$(mktemp)
-xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+# A test that waits on a stream that never comes is stopped with the whole run.
+timeout 1200 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/bin/Debug/net48/Tests.dll -noshadow -noappdomain 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" | tail -1)
