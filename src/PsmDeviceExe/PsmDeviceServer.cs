@@ -100,14 +100,11 @@ namespace PsmDeviceExe
                         socket.WriteInt(PsmDeviceFuncBinding.Uninstall(socket.ReadGuid(), socket.ReadString()));
                         break;
                     case PsmDeviceDll.Type.Launch:
-                    {
-                        Guid guid = socket.ReadGuid();
-                        string[] strs = { socket.ReadString(), socket.ReadString(), socket.ReadString(), socket.ReadString(), socket.ReadString() };
                         // Flag 1: the end-of-log text follows.
-                        string endLog = (socket.ReadInt() == 1) ? socket.ReadString() : null;
-                        socket.WriteInt(PsmDeviceFuncBinding.Launch(guid, strs[0], strs[1], strs[2], strs[3], strs[4], endLog));
+                        socket.WriteInt(PsmDeviceFuncBinding.Launch(socket.ReadGuid(), socket.ReadString(), socket.ReadString(), socket.ReadString(),
+                                                                    socket.ReadString(), socket.ReadString(),
+                                                                    (socket.ReadInt() == 1) ? socket.ReadString() : null));
                         break;
-                    }
                     case PsmDeviceDll.Type.LaunchUnity:
                     {
                         Guid guid = socket.ReadGuid();
@@ -121,13 +118,9 @@ namespace PsmDeviceExe
                         break;
                     }
                     case PsmDeviceDll.Type.LaunchDev:
-                    {
-                        Guid guid = socket.ReadGuid();
-                        string appName = socket.ReadString();
-                        string endLog = (socket.ReadInt() == 1) ? socket.ReadString() : null;
-                        socket.WriteInt(PsmDeviceFuncBinding.LaunchDev(guid, appName, endLog));
+                        socket.WriteInt(PsmDeviceFuncBinding.LaunchDev(socket.ReadGuid(), socket.ReadString(),
+                                                                       (socket.ReadInt() == 1) ? socket.ReadString() : null));
                         break;
-                    }
                     case PsmDeviceDll.Type.Kill:
                         socket.WriteInt(PsmDeviceFuncBinding.Kill(socket.ReadGuid()));
                         break;
@@ -199,17 +192,10 @@ namespace PsmDeviceExe
         static void ListDevices(SocketStream socket)
         {
             ScePsmDevice[] devices = new ScePsmDevice[Utility.DEVICE_NUM];
-            SocketStream.ListData list;
-            list.num = PsmDeviceFuncBinding.ListDevices(devices);
-            string[] lines = new string[Math.Max(list.num, 0)];
-            for (int i = 0; i < lines.Length; ++i)
-            {
-                lines[i] = String.Format("{0}\t{1}\t{2}\t{3}", devices[i].guid, devices[i].type,
+            WriteList(socket, PsmDeviceFuncBinding.ListDevices(devices),
+                      i => String.Format("{0}\t{1}\t{2}\t{3}", devices[i].guid, devices[i].type,
                                          (devices[i].online != 0) ? "on" : "off",
-                                         Utility.SafeConvertCharArrayToString(devices[i].deviceID));
-            }
-            list.informations = String.Join(Environment.NewLine, lines);
-            socket.WriteList(list);
+                                         Utility.SafeConvertCharArrayToString(devices[i].deviceID)));
         }
 
         /// <summary>
@@ -218,12 +204,21 @@ namespace PsmDeviceExe
         static void ListApplications(SocketStream socket, Guid guid)
         {
             ScePsmApplication[] apps = new ScePsmApplication[Utility.APPLICATION_NUM];
+            WriteList(socket, PsmDeviceFuncBinding.ListApplications(guid, apps),
+                      i => String.Format("{0}\t{1}", Utility.SafeConvertCharArrayToString(apps[i].name), apps[i].size));
+        }
+
+        /// <summary>
+        /// Answers a ListData: num is the count or an error code, informations a line per entry.
+        /// </summary>
+        static void WriteList(SocketStream socket, int num, Func<int, string> line)
+        {
             SocketStream.ListData list;
-            list.num = PsmDeviceFuncBinding.ListApplications(guid, apps);
-            string[] lines = new string[Math.Max(list.num, 0)];
+            list.num = num;
+            string[] lines = new string[Math.Max(num, 0)];
             for (int i = 0; i < lines.Length; ++i)
             {
-                lines[i] = String.Format("{0}\t{1}", Utility.SafeConvertCharArrayToString(apps[i].name), apps[i].size);
+                lines[i] = line(i);
             }
             list.informations = String.Join(Environment.NewLine, lines);
             socket.WriteList(list);
