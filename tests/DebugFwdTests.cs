@@ -39,7 +39,7 @@ namespace Tests
                     client.ReceiveTimeout = 10000;
                     NetworkStream stream = client.GetStream();
                     Echo(stream, "first packet");
-                    Echo(stream, "and a second one");
+                    Echo(stream, new StringBuilder().Insert(0, "and a second one, longer than the 2000-byte buffer ", 100).ToString());
                 }
             }
         }

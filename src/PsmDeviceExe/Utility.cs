@@ -322,9 +322,10 @@ namespace PsmDeviceExe
 		{
 			try {
 				// シリアル通信からデータを受信
-				int len = (int) serial.BytesToRead;
-				// The read length comes from the count the transport reports as already waiting.
-				// When nothing is pending, len is 0 and a zero-byte write goes to the socket.
+				int len = Math.Min((int) serial.BytesToRead, Ser2SocBuf.Length);
+				// The read length is the count the transport reports as already waiting, capped at
+				// the buffer; the rest is read on the next pass. When nothing is pending, len is 0
+				// and a zero-byte write goes to the socket.
 				int size = serial.Read(Ser2SocBuf, 0, len);
 				ns.Write(Ser2SocBuf, 0, size);
 
