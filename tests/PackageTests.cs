@@ -49,6 +49,10 @@ namespace Tests
             Result r = Program.Run("-pick_file", picked, package, "sub/data.bin");
             Assert.Contains("result[PickFile] = " + OK, r.Output);
             Assert.Equal(File.ReadAllBytes(Path.Combine(source, "sub", "data.bin")), File.ReadAllBytes(picked));
+            // A bare file name is written to the current directory.
+            string dir = Program.TempDir();
+            Program.Shell("cd " + dir + " && MONO_IOMAP=all mono " + Program.Exe + " -pick_file bare.bin " + package + " sub/data.bin");
+            Assert.Equal(File.ReadAllBytes(picked), File.ReadAllBytes(Path.Combine(dir, "bare.bin")));
         }
 
         [Fact]

@@ -1909,10 +1909,10 @@ namespace PsmDeviceExe
         public static void MakeDir(String dir)
         {
             // Creates the parent directory of the given path, not the path itself. Example:
-            // "out\\key.txt" creates "out". A path with no parent gives null, and CreateDirectory
-            // then throws.
+            // "out\\key.txt" creates "out". A bare file name has no parent, so the file is
+            // written to the current directory and nothing is created.
             String makeDir = Path.GetDirectoryName(dir);
-            if (!Directory.Exists(makeDir))
+            if (!String.IsNullOrEmpty(makeDir) && !Directory.Exists(makeDir))
             {
                 Directory.CreateDirectory(makeDir);
             }
