@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -46,9 +47,16 @@ namespace Tests
         public void RunAppMonitorsUntilTheAppEnds()
         {
             string guid = ServiceTests.DeviceWithApp();
+            // Another Vita whose app is not running must not end the watch: the device check
+            // lists the devices again after its first pass.
+            Program.NewDevice();
+            string logFile = Path.Combine(Program.ExeDir, "PsmDevice.log");
+            Func<int> lists = () => File.ReadAllText(logFile).Split(new[] { "[-list_devices]" }, StringSplitOptions.None).Length;
+            int before = lists();
             Process run = Program.Start(Program.Exe, "-run_app", guid, "App");
             Assert.NotNull(ReadLineUntil(run, ">>> Start Device Monitoring Mode"));
             Assert.NotNull(ReadLineUntil(run, "launch App (monitoring)"));
+            Program.WaitFor(() => lists() >= before + 3, "a second pass of the device check");
             File.AppendAllText(Path.Combine(Program.DeviceDir(guid), "log.txt"), "hello from the app\n");
             Assert.Equal("hello from the app", ReadLineUntil(run, "hello"));
             Program.Run("-kill", guid);

@@ -102,9 +102,9 @@ namespace PsmDeviceExe
                                     continue;
                                 }
 
-                                // For a Vita entry the GUID is not compared, so any listed Vita
-                                // whose app reports "not running" ends watching.
-                                if ( GetPsmAppStatus(guid) != 0 )
+                                // A Vita entry ends watching only when it is the watched
+                                // device and its app reports "not running".
+                                if ( ( guid != devchk_guid ) || ( GetPsmAppStatus(guid) != 0 ) )
                                 {
                                     continue;
                                 }
