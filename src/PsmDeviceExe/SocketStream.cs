@@ -102,11 +102,13 @@ namespace PsmDeviceExe
                     stream.Write(buffer, 0, total);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // A write failure drops the stream, so every later read and write on this object
-                // is skipped instead of throwing.
+                // A write failure drops the stream and, like the other writers, is thrown on to
+                // the caller.
+                System.Console.WriteLine(ex.ToString());
                 stream = null;
+                throw new Exception();
             }
         }
         
