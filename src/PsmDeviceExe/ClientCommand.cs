@@ -1012,15 +1012,19 @@ namespace PsmDeviceExe
                 {
                     try
                     {
-                        // Waits for data while watching for exit. Returning from here skips the
-                        // end notice that is sent after the outer loop.
+                        // Waits for data while watching for exit. An exit with no data waiting
+                        // leaves the outer loop too, so the end notice after it is still sent.
                         while (!stream.DataAvailable)
                         {
                             if (logInfo.worker.getLogExit())
                             {
-                                return result;
+                                break;
                             }
                             Thread.Sleep(1);
+                        }
+                        if (!stream.DataAvailable)
+                        {
+                            break;
                         }
                         // Each log frame holds one string and is echoed as one line.
                         Utility.Socket.Begin(stream);

@@ -67,9 +67,9 @@ namespace PsmDeviceExe
         {
             while ( !devExit )
             {
+                Process process = null;
                 try
                 {
-                    Process process;
                     process = Utility.CmdStart(Utility.CommandType.PsmDevice, 
                                                string.Format("-list_devices"), 
                                                true, false);
@@ -122,13 +122,13 @@ namespace PsmDeviceExe
                             }
                         }
                     }
-                    // Skipped when an exception is thrown above, so that list process is not ended
-                    // on that pass.
+                    // When an exception is thrown above, the catch ends the list process instead.
                     Utility.CmdEnd(process);
                 }
                 catch(Exception ex)
                 {
                     System.Console.WriteLine(ex.ToString());
+                    Utility.CmdEnd(process);
                 }
                 Thread.Sleep(500);
             }

@@ -110,12 +110,14 @@ namespace PsmDeviceExe
 					} else {
 						// Find Spawn Server
 						PsmDeviceClient.FindSpawnServer();
-						// Open Connection
-						OpenConnection();
-						// Call Command
-						result = clientOp.cmd(ref args, Tcp);
-						// Close Connection
-						CloseConnection();
+						// Open Connection; when it fails the command is not run and the result
+						// keeps its initial code.
+						if (OpenConnection() == 0) {
+							// Call Command
+							result = clientOp.cmd(ref args, Tcp);
+							// Close Connection
+							CloseConnection();
+						}
 					}
 
 					// Write log of options.
@@ -352,9 +354,10 @@ namespace PsmDeviceExe
 					Thread.Sleep(1000);
 					--attempt;
 					if (attempt == 0) {
-						// Only the last failure is printed. After all tries fail, Tcp keeps its
-						// previous value, null on first use, and 0 is still returned.
+						// Only the last failure is printed, and the process error code is
+						// returned.
 						Console.WriteLine("Can not connect = " + e.ToString());
+						return unchecked((int)0x80010010);
 					}
 
 					// retry

@@ -349,7 +349,7 @@ namespace PsmDeviceExe
 		{
 			const string NATIVE_DLL = "host_transport32.dll";
 
-			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = false, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTCreateFile")]
+			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTCreateFile")]
 			public static extern Int32 CreateFile(Int32 src, String comname);
 
 			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = true, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTWriteFile")]
@@ -371,7 +371,7 @@ namespace PsmDeviceExe
 		{
 			const string NATIVE_DLL = "host_transport64.dll";
 
-			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = false, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTCreateFile")]
+			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTCreateFile")]
 			public static extern Int32 CreateFile(Int32 src, String comname);
 
 			[DllImport(NATIVE_DLL, ExactSpelling = true, PreserveSig = true, SetLastError = true, CharSet = CharSet.Unicode, BestFitMapping = false, ThrowOnUnmappableChar = true, EntryPoint = "scePsmHTWriteFile")]
