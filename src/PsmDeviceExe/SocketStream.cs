@@ -150,10 +150,10 @@ namespace PsmDeviceExe
             {
                 if ( stream != null )
                 {
-                    byte[] buffer = new byte[16];
+                    byte[] buffer = new byte[Utility.GUID_LEN];
                     // Asks for 16 bytes in a single Read, which may return fewer; the rest of the
                     // buffer stays zero.
-                    stream.Read(buffer, 0, sizeof(Int16) * 4 + 8);
+                    stream.Read(buffer, 0, Utility.GUID_LEN);
                     Guid guid = new Guid(buffer);
                     return guid;
                 }
