@@ -1206,8 +1206,7 @@ namespace PsmDeviceExe
                 int num = -1;
                 // On a parse failure, TryParse sets num to 0, overwriting the -1. The value 0 is
                 // what gets sent.
-                bool flg = Int32.TryParse(args[2], out num);
-                if (!flg)
+                if (!Int32.TryParse(args[2], out num))
                 {
                     Console.WriteLine(String.Format("2nd argument must be a number : {0}", args[2]));
                 }
@@ -1359,13 +1358,11 @@ namespace PsmDeviceExe
                                     if (displayLog.IndexOf(endLogString) >= 0)
                                     {
                                         // 終了検出
-                                        string outStr = displayLog;
-                                        outStr = outStr.Replace(endLogString, "---------------- END OF LOG ----------------");
+                                        string outStr = displayLog.Replace(endLogString, "---------------- END OF LOG ----------------");
                                         Console.WriteLine(outStr);
 
-                                        string tmp = "~$CompletedPsmApp";
                                         // 終了分を返信
-                                        System.Diagnostics.Process responseendconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", conGuid, 0, tmp), true, false);
+                                        System.Diagnostics.Process responseendconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", conGuid, 0, "~$CompletedPsmApp"), true, false);
                                         Utility.CmdEnd(responseendconsole);
 
                                         //終了通知を判定用スレッドへ伝達
@@ -1529,8 +1526,7 @@ namespace PsmDeviceExe
                 int num = 0;
 
                 // On a parse failure, num is left at 0 and 0 is sent.
-                bool flg = Int32.TryParse(args[2], out num);
-                if (!flg)
+                if (!Int32.TryParse(args[2], out num))
                 {
                     Console.WriteLine(String.Format("2nd argument must be a number : {0}", args[2]));
                 }

@@ -176,8 +176,7 @@ namespace PsmDeviceExe
             int status = -2147418095;
             Process process = Utility.CmdStart(Utility.CommandType.PsmDevice, 
                                                string.Format("-get_psmapp_status {0}", guid), true, false);
-            string line;
-            switch (line = process.StandardOutput.ReadLine())
+            switch (process.StandardOutput.ReadLine())
             {
                 case "running":
                     status = 1;
