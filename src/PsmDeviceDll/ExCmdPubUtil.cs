@@ -464,8 +464,7 @@ namespace PsmDeviceDll
             // goes ahead with that value after the message is printed. The -1 assigned here is
             // always overwritten.
             int port = -1;
-            bool success = Int32.TryParse(proxyport, out port);
-            if (!success)
+            if (!Int32.TryParse(proxyport, out port))
             {
                 Console.WriteLine(String.Format("Please specify a number as a port number. : {0}", proxyport));
             }
@@ -785,7 +784,7 @@ namespace PsmDeviceDll
                         StringBuilder sb = new StringBuilder(DATE_SIZE);
                         for (int i = 0; i < bExpiration.Length; i++)
                         {
-                            if (bExpiration[i] == (byte)0)
+                            if (bExpiration[i] == 0)
                             {
                                 break;
                             }
@@ -962,10 +961,6 @@ namespace PsmDeviceDll
 
                         if (result == ConstCommand.SCE_OK)
                         {
-                            // 固定ヘッダを作成
-                            int pstag = BUILD_ENVIRONMENT_KEY_TAG;
-                            int version = BUILD_ENVIRONMENT_KEY_VERSION;
-
                             byte[] bExpiration = new byte[DATE_SIZE];
                             byte[] ePKdbg = new byte[TARGET_KDBG_SIZE];
                             byte[] bPtargetKdbg = new byte[TARGET_KDBG_R1_SIZE];
@@ -995,13 +990,14 @@ namespace PsmDeviceDll
                             {
                                 fs = new FileStream(output, FileMode.Create, FileAccess.Write);
 
+                                // 固定ヘッダを作成
                                 // The output file starts with an 8-byte header: the tag and
                                 // version, each written with BitConverter in the byte order of the
                                 // machine, which is little-endian on Windows. Seed key (32),
                                 // expiration (32), encrypted key (1072), R1 (512) and C2 (128)
                                 // follow, giving 1784 bytes in all.
-                                fs.Write(System.BitConverter.GetBytes(pstag), 0, 4);
-                                fs.Write(System.BitConverter.GetBytes(version), 0, 4);
+                                fs.Write(System.BitConverter.GetBytes(BUILD_ENVIRONMENT_KEY_TAG), 0, 4);
+                                fs.Write(System.BitConverter.GetBytes(BUILD_ENVIRONMENT_KEY_VERSION), 0, 4);
 
                                 fs.Write(bSeedKey, 0, bSeedKey.Length);
                                 fs.Write(bExpiration, 0, bExpiration.Length);
