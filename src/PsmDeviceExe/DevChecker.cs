@@ -122,12 +122,14 @@ namespace PsmDeviceExe
                             }
                         }
                     }
-                    // When an exception is thrown above, the catch ends the list process instead.
-                    Utility.CmdEnd(process);
                 }
                 catch(Exception ex)
                 {
                     System.Console.WriteLine(ex.ToString());
+                }
+                finally
+                {
+                    // The list process is ended on every pass, also when an exception is thrown.
                     Utility.CmdEnd(process);
                 }
                 Thread.Sleep(500);
