@@ -200,17 +200,17 @@ namespace PsmDeviceExe
                                 String data = console.StandardOutput.ReadLine();
 
                                 // デバイスリストを区切る
-                                String[] divice = data.Split('\t');
+                                String[] device = data.Split('\t');
 
                                 // Vita devices must also report the state "on". Android devices
                                 // match on GUID alone.
-                                if (divice[1] == "Vita")
+                                if (device[1] == "Vita")
                                 {
                                     // PS Vita
-                                    Guid tmp = new Guid(divice[0]);
+                                    Guid deviceGuid = new Guid(device[0]);
 
                                     // 接続する判定
-                                    if (divice[2] == "on" && tmp == guid)
+                                    if (device[2] == "on" && deviceGuid == guid)
                                     {
                                         // 見つかった
                                         result = 0;
@@ -219,13 +219,13 @@ namespace PsmDeviceExe
                                         break;
                                     }
                                 }
-                                else if (divice[1] == "Android")
+                                else if (device[1] == "Android")
                                 {
                                     // Android
-                                    Guid tmp = new Guid(divice[0]);
+                                    Guid deviceGuid = new Guid(device[0]);
 
                                     // Guid名
-                                    if (tmp == guid)
+                                    if (deviceGuid == guid)
                                     {
                                         // 見つかった
                                         result = 0;
@@ -1261,30 +1261,30 @@ namespace PsmDeviceExe
                                 String data = console.StandardOutput.ReadLine();
 
                                 // デバイスリストを区切る
-                                String[] divice = data.Split('\t');
+                                String[] device = data.Split('\t');
 
                                 // Unlike WaitForDevice, both Vita and Android devices must report
                                 // "on" here. Field 3 is printed as the device id, so each line
                                 // needs at least four fields.
-                                if (divice[2] == "on")
+                                if (device[2] == "on")
                                 {
-                                    Guid tmp = new Guid(divice[0]);
+                                    Guid deviceGuid = new Guid(device[0]);
 
-                                    if (tmp == reqGuid)
+                                    if (deviceGuid == reqGuid)
                                     {
                                         // A Vita match does not break, so the remaining lines are
                                         // still read. An Android match stops reading immediately.
-                                        if (divice[1] == "Vita")
+                                        if (device[1] == "Vita")
                                         {
                                             beConnected = true;
-                                            conGuid = tmp;
-                                            Console.WriteLine(String.Format(">>> Connect device...\nGuid: {0}\nDeviceType: {1}\nDeviceID: {2}", conGuid, divice[1] ,divice[3]));
+                                            conGuid = deviceGuid;
+                                            Console.WriteLine(String.Format(">>> Connect device...\nGuid: {0}\nDeviceType: {1}\nDeviceID: {2}", conGuid, device[1] ,device[3]));
                                         }
-                                        else if (divice[1] == "Android")
+                                        else if (device[1] == "Android")
                                         {
                                             beConnected = true;
-                                            conGuid = tmp;
-                                            Console.WriteLine(String.Format(">>> Connect device...\nGuid: {0}\nDeviceType: {1}\nDeviceID: {2}", conGuid, divice[1], divice[3]));
+                                            conGuid = deviceGuid;
+                                            Console.WriteLine(String.Format(">>> Connect device...\nGuid: {0}\nDeviceType: {1}\nDeviceID: {2}", conGuid, device[1], device[3]));
                                             break;
                                         }
                                     }
