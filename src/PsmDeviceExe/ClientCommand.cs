@@ -1306,92 +1306,88 @@ namespace PsmDeviceExe
                 // out as the empty GUID.
                 if (conGuid != new Guid())
                 {
-                    bool flg = true;
-                    if (flg)
+                    // A fresh GUID makes the end marker unique to this run. A marker left over
+                    // from an earlier run in the log is therefore not mistaken for this one.
+                    String endLogString = String.Format("[{0}]:END_OF_MESSAGE={1}", conGuid, Guid.NewGuid());
+                    // launch
+                    System.Diagnostics.Process launchconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-launch_dev {0} {1} {2}", conGuid, args[2], endLogString), true, false);
+                    Console.WriteLine(String.Format(">>> Launch...\nGuid: {0}\nAppName: {1}\nResult: {2}", conGuid, args[2], launchconsole.ExitCode));
+
+                    // Monitoring starts only when launch_dev exits with code 0.
+                    if (launchconsole.ExitCode == 0)
                     {
-                        // A fresh GUID makes the end marker unique to this run. A marker left over
-                        // from an earlier run in the log is therefore not mistaken for this one.
-                        String endLogString = String.Format("[{0}]:END_OF_MESSAGE={1}", conGuid, Guid.NewGuid());
-                        // launch
-                        System.Diagnostics.Process launchconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-launch_dev {0} {1} {2}", conGuid, args[2], endLogString), true, false);
-                        Console.WriteLine(String.Format(">>> Launch...\nGuid: {0}\nAppName: {1}\nResult: {2}", conGuid, args[2], launchconsole.ExitCode));
+                        // The filter is wrapped in quotes so it reaches get_log as a single
+                        // argument, even though it contains spaces.
+                        String filter = "\"-v time PSM:V *:S\"";
+                        // Vitaからのログの取得
+                        System.Diagnostics.Process logconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-get_log {0} {1}", conGuid, filter), false, false);
 
-                        // Monitoring starts only when launch_dev exits with code 0.
-                        if (launchconsole.ExitCode == 0)
+                        // ゲームの特殊動作をチェック用
+                        devInfo.checker = new DevChecker(conGuid, logconsole);
+                        devInfo.thread = new Thread(new ThreadStart(devInfo.checker.DoWork));
+                        devInfo.thread.Start();
+
+                        Console.WriteLine(">>> Start Device Monitoring Mode");
+                        Console.Write("\n");
+                        // log取得
+                        while (true)
                         {
-                            // The filter is wrapped in quotes so it reaches get_log as a single
-                            // argument, even though it contains spaces.
-                            String filter = "\"-v time PSM:V *:S\"";
-                            // Vitaからのログの取得
-                            System.Diagnostics.Process logconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-get_log {0} {1}", conGuid, filter), false, false);
-
-                            // ゲームの特殊動作をチェック用
-                            devInfo.checker = new DevChecker(conGuid, logconsole);
-                            devInfo.thread = new Thread(new ThreadStart(devInfo.checker.DoWork));
-                            devInfo.thread.Start();
-
-                            Console.WriteLine(">>> Start Device Monitoring Mode");
-                            Console.Write("\n");
-                            // log取得
-                            while (true)
+                            // A null line means the log process closed its output, which ends
+                            // monitoring.
+                            String displayLog = logconsole.StandardOutput.ReadLine();
+                            if (displayLog == null)
                             {
-                                // A null line means the log process closed its output, which ends
-                                // monitoring.
-                                String displayLog = logconsole.StandardOutput.ReadLine();
-                                if (displayLog == null)
-                                {
-                                    break;
-                                }
-                                // Blank lines are skipped without printing. They also skip the
-                                // checker exit test below.
-                                if (displayLog.Trim() == "")
-                                {
-                                    Thread.Sleep(1);
-                                    continue;
-                                }
-
-                                if (!String.IsNullOrEmpty(displayLog))
-                                {
-                                    // The marker is replaced with a readable banner. The end is
-                                    // then acknowledged to the device with code 0 and the fixed
-                                    // completion token.
-                                    if (displayLog.IndexOf(endLogString) >= 0)
-                                    {
-                                        // 終了検出
-                                        string outStr = displayLog.Replace(endLogString, "---------------- END OF LOG ----------------");
-                                        Console.WriteLine(outStr);
-
-                                        // 終了分を返信
-                                        System.Diagnostics.Process responseendconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", conGuid, 0, "~$CompletedPsmApp"), true, false);
-                                        Utility.CmdEnd(responseendconsole);
-
-                                        //終了通知を判定用スレッドへ伝達
-                                        devInfo.checker.Exit = true;
-                                    }
-                                    else
-                                    {
-                                        Console.WriteLine(displayLog);
-                                    }
-                                }
-
+                                break;
+                            }
+                            // Blank lines are skipped without printing. They also skip the
+                            // checker exit test below.
+                            if (displayLog.Trim() == "")
+                            {
                                 Thread.Sleep(1);
-                                if (devInfo.checker.getDevExit())
+                                continue;
+                            }
+
+                            if (!String.IsNullOrEmpty(displayLog))
+                            {
+                                // The marker is replaced with a readable banner. The end is
+                                // then acknowledged to the device with code 0 and the fixed
+                                // completion token.
+                                if (displayLog.IndexOf(endLogString) >= 0)
                                 {
-                                    break;
+                                    // 終了検出
+                                    string outStr = displayLog.Replace(endLogString, "---------------- END OF LOG ----------------");
+                                    Console.WriteLine(outStr);
+
+                                    // 終了分を返信
+                                    System.Diagnostics.Process responseendconsole = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-response_end_psmapp {0} {1} {2}", conGuid, 0, "~$CompletedPsmApp"), true, false);
+                                    Utility.CmdEnd(responseendconsole);
+
+                                    //終了通知を判定用スレッドへ伝達
+                                    devInfo.checker.Exit = true;
+                                }
+                                else
+                                {
+                                    Console.WriteLine(displayLog);
                                 }
                             }
 
-                            Console.Write("\n");
-                            // Waits for the checker thread to finish before the log process is
-                            // ended.
-                            devInfo.thread.Join();
-
-                            Console.WriteLine(">>> End Device Monitoring Mode");
-                            // 結果
-                            Utility.CmdEnd(logconsole);
+                            Thread.Sleep(1);
+                            if (devInfo.checker.getDevExit())
+                            {
+                                break;
+                            }
                         }
-                        Utility.CmdEnd(launchconsole);
+
+                        Console.Write("\n");
+                        // Waits for the checker thread to finish before the log process is
+                        // ended.
+                        devInfo.thread.Join();
+
+                        Console.WriteLine(">>> End Device Monitoring Mode");
+                        // 結果
+                        Utility.CmdEnd(logconsole);
                     }
+                    Utility.CmdEnd(launchconsole);
                 }
             }
             else
