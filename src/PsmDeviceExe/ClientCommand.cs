@@ -181,7 +181,7 @@ namespace PsmDeviceExe
                     try
                     {
                         // デバイス取得
-                        System.Diagnostics.Process console = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                        System.Diagnostics.Process console = Utility.CmdStart(Utility.CommandType.PsmDevice, PsmDeviceClient.ArgListDevices, true, false);
 
                         // 接続デバイス
                         String conNum = console.StandardOutput.ReadLine();
@@ -1250,7 +1250,7 @@ namespace PsmDeviceExe
                     try
                     {
                         // 接続デバイス
-                        System.Diagnostics.Process console = Utility.CmdStart(Utility.CommandType.PsmDevice, String.Format("-list_devices"), true, false);
+                        System.Diagnostics.Process console = Utility.CmdStart(Utility.CommandType.PsmDevice, PsmDeviceClient.ArgListDevices, true, false);
 
                         String conNum = console.StandardOutput.ReadLine();
                         if (!String.IsNullOrEmpty(conNum))

@@ -71,7 +71,7 @@ namespace PsmDeviceExe
                 try
                 {
                     process = Utility.CmdStart(Utility.CommandType.PsmDevice, 
-                                               string.Format("-list_devices"), 
+                                               PsmDeviceClient.ArgListDevices, 
                                                true, false);
 
                     string num = process.StandardOutput.ReadLine();
