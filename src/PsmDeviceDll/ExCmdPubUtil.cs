@@ -682,12 +682,12 @@ namespace PsmDeviceDll
                 accountid = BitConverter.ToInt64(readData, 16);
 
                 // リトルエンディアンからビッグエンディアンに変換する
-                byte[] birttleEndian = BitConverter.GetBytes(accountid);
+                byte[] accountIdBytes = BitConverter.GetBytes(accountid);
                 // For example, the stored bytes 00 00 00 00 00 00 01 02 become 0x0102, which is
                 // 258.
-                Array.Reverse(birttleEndian);
+                Array.Reverse(accountIdBytes);
                 // ビットエンディアンを数値に変換する
-                accountid = BitConverter.ToInt64(birttleEndian, 0);
+                accountid = BitConverter.ToInt64(accountIdBytes, 0);
             }
             catch (System.Exception)
             {
