@@ -943,7 +943,7 @@ namespace PsmDeviceDll
                             // The QA path needs the developer account ID taken from the PSMP file.
                             // If that file can't be read, the native call is skipped and
                             // ERROR_CANT_READ_FILE is returned.
-                            if (result == 0)
+                            if (result == ConstCommand.SCE_OK)
                             {
                                 result = _scePsmDrmGetTitleQaTargetKdbg(
                                             userid,
@@ -1037,7 +1037,7 @@ namespace PsmDeviceDll
         /// <param name="dstFile">The path to the file that was output.</param>
         /// <param name="srcFile">The path to the source CXML file.</param>
         public static int CompileMetadata(string dstFile, string srcFile, string option) {
-            int result = 0;
+            int result = ConstCommand.SCE_OK;
 
             Assembly myAsm = Assembly.GetEntryAssembly();
             string myLocation = myAsm.Location;
@@ -1056,7 +1056,7 @@ namespace PsmDeviceDll
                 }
             }
 
-            if (result == 0) {
+            if (result == ConstCommand.SCE_OK) {
                 if (!File.Exists(srcFile)) {
                     return ERROR_CANT_READ_FILE;
                 }
