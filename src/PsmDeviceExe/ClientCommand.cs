@@ -95,11 +95,10 @@ namespace PsmDeviceExe
 
                         // ログに出力する為の情報
                         PsmDeviceFuncBinding.WriteLogFile(new Guid(), String.Format(" {0}\n", result));
-                        String str = listdata.informations;
                         // Splits on the full platform newline, so each device line is logged
                         // separately. Empty strings from trailing newlines are kept and logged
                         // too.
-                        String[] array = str.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                        String[] array = listdata.informations.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                         for (int i = 0; i < array.Length; ++i)
                         {
                             PsmDeviceFuncBinding.WriteLogFile(new Guid(), String.Format(" {0}", array[i]));
@@ -561,8 +560,7 @@ namespace PsmDeviceExe
 
                         // ログに出力する為の情報
                         PsmDeviceFuncBinding.WriteLogFile(new Guid(), String.Format(" {0}\n", result));
-                        String str = listdata.informations;
-                        String[] array = str.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                        String[] array = listdata.informations.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                         for (int i = 0; i < array.Length; ++i)
                         {
                             PsmDeviceFuncBinding.WriteLogFile(new Guid(), String.Format(" {0}", array[i]));

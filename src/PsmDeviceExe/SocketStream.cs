@@ -154,8 +154,7 @@ namespace PsmDeviceExe
                     // Asks for 16 bytes in a single Read, which may return fewer; the rest of the
                     // buffer stays zero.
                     stream.Read(buffer, 0, Utility.GUID_LEN);
-                    Guid guid = new Guid(buffer);
-                    return guid;
+                    return new Guid(buffer);
                 }
             }
             catch (Exception ex)
