@@ -13,7 +13,6 @@ namespace PsmDeviceExe
         private Process commandProcess;
         public Process CommandProcess
         {
-            private set {}
             get
             {
                 return commandProcess;
@@ -56,7 +55,6 @@ namespace PsmDeviceExe
 
         public int Result
         {
-            private set {}
             get
             {
                 return result;
@@ -64,7 +62,6 @@ namespace PsmDeviceExe
         }
         public bool IsFinished
         {
-            private set {}
             get
             {
                 return finished;
@@ -72,7 +69,6 @@ namespace PsmDeviceExe
         }
         public bool IsCancelled
         {
-            private set {}
             get
             {
                 return cancelled;
